@@ -64,7 +64,7 @@ namespace Prism.Navigation.Regions
     {
         public bool TryGetValue<T>(string key, out T value)
         {
-            var found = TryGetValue(key, out object? raw) && raw is T;
+            var found = base.TryGetValue(key, out var raw) && raw is T;
             value = found ? (T)raw! : default!;
             return found;
         }
