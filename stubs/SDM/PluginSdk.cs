@@ -62,7 +62,7 @@ namespace SDM.Plugin.SDK
             set
             {
                 _current = value;
-                if (value != null) Changed?.Invoke(this, value);
+                Changed?.Invoke(this, value!);
             }
         }
     }
