@@ -166,11 +166,14 @@ public class OeeService : IOeeService, IDisposable
     {
         lock (_lock)
         {
+            var state = _currentState;
             _runSw.Reset(); _waitSw.Reset(); _stopSw.Reset(); _alarmSw.Reset();
             _histRunSec = 0; _histWaitSec = 0; _histStopSec = 0; _histAlarmSec = 0;
             _calc.RunTimeSec = 0; _calc.WaitTimeSec = 0; _calc.StopTimeSec = 0; _calc.AlarmTimeSec = 0;
             _calc.GoodCount = 0; _calc.DefectCount = 0;
             _currentState = OeeDeviceState.Idle;
+            // The equipment stays in its state: that state's time counts again from zero.
+            SetDeviceState(state);
             _logger.Info("OEE统计已重置");
         }
         // 显式重置同样落盘，避免随后崩溃时旧的非零快照被恢复
@@ -259,6 +262,8 @@ public class OeeService : IOeeService, IDisposable
 
     public void Stop()
     {
+        // A service that never started has loaded nothing, so saving would overwrite the snapshot.
+        if (!_running) return;
         _running = false;
         // The join waits at most 2 s. If the loop is still inside a tick, the forced persist below
         // can overlap it; both paths read state under _lock.
@@ -304,7 +309,7 @@ public class OeeService : IOeeService, IDisposable
                 if (snapshot != _lastSynced)
                 {
                     _lastSynced = snapshot;
-                    SyncToVariables();
+                    SyncToVariables(snapshot);
                     _eventBus?.GetEvent<PubSubEvent<OeeDataChangedEvent>>().Publish(new OeeDataChangedEvent());
                     _dirtySincePersist = true;
                 }
@@ -606,22 +611,22 @@ public class OeeService : IOeeService, IDisposable
     }
 
     /// <summary>将统计数据写入全地址变量（原始值写入，引擎层异步持久化到YAML）</summary>
-    private void SyncToVariables()
+    private void SyncToVariables(OeeSyncSnapshot snapshot)
     {
         if (_variableService == null) return;
 
-        // 时间统计 + OEE 指标（由本服务计算）
-        SetVar(nameof(RunTimeSec), Math.Round(_calc.RunTimeSec, 1));
-        SetVar(nameof(WaitTimeSec), Math.Round(_calc.WaitTimeSec, 1));
-        SetVar(nameof(StopTimeSec), Math.Round(_calc.StopTimeSec, 1));
-        SetVar(nameof(AlarmTimeSec), Math.Round(_calc.AlarmTimeSec, 1));
-        SetVar(nameof(GoodCount), _calc.GoodCount);
-        SetVar(nameof(DefectCount), _calc.DefectCount);
-        SetVar(nameof(TotalCount), _calc.TotalCount);
-        SetVar(nameof(Availability), _calc.Availability);
-        SetVar(nameof(Performance), _calc.Performance);
-        SetVar(nameof(Quality), _calc.Quality);
-        SetVar(nameof(OeeValue), _calc.OeeValue);
+        // 时间统计 + OEE 指标（由本服务计算）：取自 _lock 内生成的快照，各值彼此一致
+        SetVar(nameof(RunTimeSec), snapshot.RunTimeSec);
+        SetVar(nameof(WaitTimeSec), snapshot.WaitTimeSec);
+        SetVar(nameof(StopTimeSec), snapshot.StopTimeSec);
+        SetVar(nameof(AlarmTimeSec), snapshot.AlarmTimeSec);
+        SetVar(nameof(GoodCount), snapshot.GoodCount);
+        SetVar(nameof(DefectCount), snapshot.DefectCount);
+        SetVar(nameof(TotalCount), snapshot.TotalCount);
+        SetVar(nameof(Availability), snapshot.Availability);
+        SetVar(nameof(Performance), snapshot.Performance);
+        SetVar(nameof(Quality), snapshot.Quality);
+        SetVar(nameof(OeeValue), snapshot.OeeValue);
         // 注：可编辑属性(PlannedTimeMin、IdealCycleTimeSec)不从 _calc 回写，
         // 用户可直接在 FSP 配置界面修改，本服务从变量读回
     }

@@ -72,6 +72,7 @@ public class OeeServiceTests
         Assert.True(File.Exists(StateFile));
 
         _machine.CurrentState = EquipmentState.Idle;
+        NewService().Dispose();
         using var restarted = NewService(new InMemoryVariableService());
         restarted.Start();
         Assert.Equal(3, restarted.GoodCount);
@@ -103,12 +104,20 @@ public class OeeServiceTests
         oee.SetDeviceState(OeeDeviceState.Stopped);
         WaitUntil(() => oee.StopTimeSec > 0);
         oee.RecordGood(5);
+        oee.SetDeviceState(OeeDeviceState.Idle);
 
         oee.Reset();
         Assert.Equal(0, oee.RunTimeSec + oee.WaitTimeSec + oee.StopTimeSec + oee.AlarmTimeSec + oee.TotalCount);
         using var saved = JsonDocument.Parse(File.ReadAllText(StateFile));
         Assert.Equal(0, saved.RootElement.GetProperty("GoodCount").GetDouble());
         Assert.Equal(0, saved.RootElement.GetProperty("StopTimeSec").GetDouble());
+
+        // A reset while the equipment keeps running counts its time again with no new event.
+        _machine.CurrentState = EquipmentState.Running;
+        WaitUntil(() => oee.RunTimeSec > 0.05);
+        oee.Reset();
+        Assert.True(oee.RunTimeSec < 0.05);
+        WaitUntil(() => oee.RunTimeSec > 0.05);
         oee.Stop();
     }
 
