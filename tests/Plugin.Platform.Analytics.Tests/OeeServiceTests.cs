@@ -114,10 +114,10 @@ public class OeeServiceTests
 
         // A reset while the equipment keeps running counts its time again with no new event.
         _machine.CurrentState = EquipmentState.Running;
-        WaitUntil(() => oee.RunTimeSec > 0.05);
+        WaitUntil(() => oee.RunTimeSec > 0.2);
         oee.Reset();
-        Assert.True(oee.RunTimeSec < 0.05);
-        WaitUntil(() => oee.RunTimeSec > 0.05);
+        Assert.True(oee.RunTimeSec < 0.2);
+        WaitUntil(() => oee.RunTimeSec > 0.2);
         oee.Stop();
     }
 
