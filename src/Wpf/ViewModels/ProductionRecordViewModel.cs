@@ -18,7 +18,7 @@ namespace Plugin.Platform.Analytics.Wpf.ViewModels
     /// <summary>
     /// Analytics production record view model.
     /// </summary>
-    public sealed class ProductionRecordViewModel : ObservableObject, System.IDisposable
+    public sealed class ProductionRecordViewModel : ObservableObject, IDisposable
     {
         #region Fields
 
@@ -38,11 +38,11 @@ namespace Plugin.Platform.Analytics.Wpf.ViewModels
 
         private readonly ThrottledUiRefresh _refreshThrottle;
 
-        private readonly System.IDisposable _oeeSubscription;
+        private readonly IDisposable _oeeSubscription;
 
-        private readonly System.IDisposable _runtimeSubscription;
+        private readonly IDisposable _runtimeSubscription;
 
-        private readonly System.IDisposable _languageSubscription;
+        private readonly IDisposable _languageSubscription;
 
         private bool _isHistoryLoading;
         private bool _hasQueriedHistory;
@@ -167,7 +167,22 @@ namespace Plugin.Platform.Analytics.Wpf.ViewModels
         {
             var equipmentName = TryGetEquipmentName();
             if (string.IsNullOrWhiteSpace(equipmentName)) equipmentName = GetText("Analytics.DefaultDeviceName", "当前设备");
-            var good = _oeeService?.GoodCount ?? 0;var total = _oeeService?.TotalCount ?? 0;var projection=_productionRuns?.Current;CurrentRecord.SnapshotTime=DateTime.Now;CurrentRecord.DeviceName=equipmentName;CurrentRecord.TotalCount=total;CurrentRecord.GoodCount=good;CurrentRecord.DefectCount=Math.Max(0,total-good);CurrentRecord.OeeValue=_oeeService?.OeeValue??0;CurrentRecord.YieldRate=total<=0?0:good/total*100;CurrentRecord.JobId=projection?.JobId??string.Empty;CurrentRecord.CorrelationId=projection?.CorrelationId??string.Empty;CurrentRecord.JobStatus=projection?.JobStatus??string.Empty;OnPropertyChanged(nameof(HasCurrentRun));OnPropertyChanged(nameof(CurrentStatusText));OnPropertyChanged(nameof(CurrentCountsText));
+            var good = _oeeService?.GoodCount ?? 0;
+            var total = _oeeService?.TotalCount ?? 0;
+            var projection = _productionRuns?.Current;
+            CurrentRecord.SnapshotTime = DateTime.Now;
+            CurrentRecord.DeviceName = equipmentName;
+            CurrentRecord.TotalCount = total;
+            CurrentRecord.GoodCount = good;
+            CurrentRecord.DefectCount = Math.Max(0, total - good);
+            CurrentRecord.OeeValue = _oeeService?.OeeValue ?? 0;
+            CurrentRecord.YieldRate = total <= 0 ? 0 : good / total * 100;
+            CurrentRecord.JobId = projection?.JobId ?? string.Empty;
+            CurrentRecord.CorrelationId = projection?.CorrelationId ?? string.Empty;
+            CurrentRecord.JobStatus = projection?.JobStatus ?? string.Empty;
+            OnPropertyChanged(nameof(HasCurrentRun));
+            OnPropertyChanged(nameof(CurrentStatusText));
+            OnPropertyChanged(nameof(CurrentCountsText));
         }
         private async Task RefreshHistoryAsync()
         {
@@ -181,30 +196,50 @@ namespace Plugin.Platform.Analytics.Wpf.ViewModels
             {
                 // The end date is made exclusive by moving to the start of the following day, so a
                 // single day from and to still returns that day.
-                var from=new DateTimeOffset(FromDate.Date);var to=new DateTimeOffset(ToDate.Date.AddDays(1));
+                var from = new DateTimeOffset(FromDate.Date);
+                var to = new DateTimeOffset(ToDate.Date.AddDays(1));
                 if (to <= from) { HistoryStatusText = "结束日期必须晚于开始日期。"; return; }
                 // Filters blank after trimming are sent as null, and at most 500 runs are
                 // requested.
-                var result=await _historyQuery.QueryRunsAsync(new ProductionHistoryQuery(from,to,NormalizeFilter(LotFilter),NormalizeFilter(JobFilter),null,500));
-                var rows=new List<ProductionHistoryTreeRow>();int unitCount=0;
+                var result = await _historyQuery.QueryRunsAsync(new ProductionHistoryQuery(from, to, NormalizeFilter(LotFilter), NormalizeFilter(JobFilter), null, 500));
+                var rows = new List<ProductionHistoryTreeRow>();
+                int unitCount = 0;
                 // Newest runs come first; units are fetched per run, so the query cost grows with
                 // the run count.
-                foreach(var item in result.OrderByDescending(x=>x.StartedAt)){
-                    var units=await _historyQuery.GetUnitsAsync(item.JobId);
+                foreach (var item in result.OrderByDescending(x => x.StartedAt))
+                {
+                    var units = await _historyQuery.GetUnitsAsync(item.JobId);
                     // Units are grouped by trimmed upper-case load port key into cassettes sorted
                     // by key, each holding units ordered by slot number.
-                    var children=units.GroupBy(unit=>unit.LoadPortKey.Trim().ToUpperInvariant(),StringComparer.OrdinalIgnoreCase).OrderBy(g=>g.Key)
-                        .Select(g=>ProductionHistoryTreeRow.FromCassette(g.Key, g.OrderBy(x=>x.SlotNo).Select(ProductionHistoryTreeRow.FromUnit).ToArray())).ToArray();
-                    unitCount+=units.Count;rows.Add(ProductionHistoryTreeRow.FromRun(item,children));
+                    var children = units.GroupBy(unit => unit.LoadPortKey.Trim().ToUpperInvariant(), StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Key)
+                        .Select(g => ProductionHistoryTreeRow.FromCassette(g.Key, g.OrderBy(x => x.SlotNo).Select(ProductionHistoryTreeRow.FromUnit).ToArray())).ToArray();
+                    unitCount += units.Count;
+                    rows.Add(ProductionHistoryTreeRow.FromRun(item, children));
                 }
                 // The visible collection is replaced only after every run has loaded, so a failure
                 // partway leaves no partial list before the catch clears it.
-                HistoryRuns.Clear();foreach(var row in rows)HistoryRuns.Add(row);
-                _hasQueriedHistory = true;OnPropertyChanged(nameof(HasHistoryRecords));OnPropertyChanged(nameof(EmptyHistoryText));HistoryStatusText=$"已加载 {HistoryRuns.Count} 个批次、{unitCount} 片记录。";
+                HistoryRuns.Clear();
+                foreach (var row in rows) HistoryRuns.Add(row);
+                _hasQueriedHistory = true;
+                OnPropertyChanged(nameof(HasHistoryRecords));
+                OnPropertyChanged(nameof(EmptyHistoryText));
+                HistoryStatusText = $"已加载 {HistoryRuns.Count} 个批次、{unitCount} 片记录。";
                 _logger.Debug($"生产历史查询完成，批次数={HistoryRuns.Count}，片数={unitCount}");
             }
-            catch(Exception ex){HistoryRuns.Clear();_hasQueriedHistory = true;OnPropertyChanged(nameof(HasHistoryRecords));OnPropertyChanged(nameof(EmptyHistoryText));HistoryStatusText="生产历史查询失败：" + ex.Message;_logger.Error("生产历史查询失败",ex);}
-            finally{_isHistoryLoading=false;((RelayCommand)RefreshCommand).RaiseCanExecuteChanged();}
+            catch (Exception ex)
+            {
+                HistoryRuns.Clear();
+                _hasQueriedHistory = true;
+                OnPropertyChanged(nameof(HasHistoryRecords));
+                OnPropertyChanged(nameof(EmptyHistoryText));
+                HistoryStatusText = "生产历史查询失败：" + ex.Message;
+                _logger.Error("生产历史查询失败", ex);
+            }
+            finally
+            {
+                _isHistoryLoading = false;
+                ((RelayCommand)RefreshCommand).RaiseCanExecuteChanged();
+            }
         }
         private static string NormalizeFilter(string value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
         private string GetText(string key, string defaultValue) => _localizationService?.GetText(key, defaultValue) ?? defaultValue;
