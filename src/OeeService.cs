@@ -597,16 +597,16 @@ public class OeeService : IOeeService, IDisposable
     {
         var path = "System/OEE/" + name;
 
-            _variableEditor!.Register(new VariableDef
-            {
-                Path = path,
-                DisplayName = name,
-                Type = type,
-                DefaultValue = defaultValue,
-                Source = VarSource.Local,
-                Access = default,
-                Remarks = remarks,
-            });
+        _variableEditor!.Register(new VariableDef
+        {
+            Path = path,
+            DisplayName = name,
+            Type = type,
+            DefaultValue = defaultValue,
+            Source = VarSource.Local,
+            Access = default,
+            Remarks = remarks,
+        });
         _varRegistered[name] = true;
     }
 

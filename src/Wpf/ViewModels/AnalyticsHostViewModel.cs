@@ -78,12 +78,9 @@ namespace Plugin.Platform.Analytics.Wpf.ViewModels
         public void OnNavigatedTo(NavigationContext navigationContext)
         {
             var parameters = navigationContext.Parameters;
-            EqpObjectCtx equipmentContext;
-            parameters.TryGetValue("equipmentContext", out equipmentContext);
-            string taskId;
-            parameters.TryGetValue("taskId", out taskId);
-            string intent;
-            parameters.TryGetValue("intent", out intent);
+            parameters.TryGetValue("equipmentContext", out EqpObjectCtx equipmentContext);
+            parameters.TryGetValue("taskId", out string taskId);
+            parameters.TryGetValue("intent", out string intent);
             equipmentContext = equipmentContext ?? EqpObjectCtx.Empty;
             // An empty or blank most specific id means the whole machine is in scope.
             string scope = string.IsNullOrWhiteSpace(equipmentContext.MostSpecificId)

@@ -10,7 +10,7 @@ namespace Plugin.Platform.Analytics.Wpf.ViewModels
     /// <summary>
     /// Analytics OEE dashboard view model.
     /// </summary>
-    public sealed class OeeDashboardViewModel : ObservableObject, System.IDisposable
+    public sealed class OeeDashboardViewModel : ObservableObject, IDisposable
     {
         #region Fields
 
@@ -22,9 +22,9 @@ namespace Plugin.Platform.Analytics.Wpf.ViewModels
 
         private readonly ThrottledUiRefresh _refreshThrottle;
 
-        private readonly System.IDisposable _oeeSubscription;
+        private readonly IDisposable _oeeSubscription;
 
-        private readonly System.IDisposable _languageSubscription;
+        private readonly IDisposable _languageSubscription;
 
         #endregion
 
