@@ -98,8 +98,7 @@ public partial class OeeDashboardView : ThemedUserControl
         }
         // Subtracts the root margins so the margined grid fits the host exactly, e.g. width 800
         // with margins 16 and 16 gives 768; never negative.
-        double rootWidth = Math.Max(0, width - RootLayout.Margin.Left - RootLayout.Margin.Right);
-        RootLayout.Width = rootWidth;
+        RootLayout.Width = Math.Max(0, width - RootLayout.Margin.Left - RootLayout.Margin.Right);
     }
 
     #endregion
